@@ -1,0 +1,11 @@
+using Cyrovex.Core.Infrastructure.InfraHelpers;
+
+namespace Cyrovex.Plugin.Shared
+{
+    public enum PluginInputKind
+    {
+        CommandLine,
+        Base64,
+        Help
+    }
+}

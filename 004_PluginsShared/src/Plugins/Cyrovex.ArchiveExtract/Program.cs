@@ -1,0 +1,99 @@
+using System.Text.Json;
+using SharpCompress.Archives;
+
+namespace Cyrovex.ArchiveExtract;
+
+public static class ArchiveExtractHandler
+{
+    public static async Task ExecuteAsync(string taskId, ArchiveExtractJobOptions opts, CancellationToken ct)
+    {
+        var inputDir = Cyrovex.Plugin.Shared.PluginEnvironment.TaskInputDir(taskId);
+        var outputDir = Cyrovex.Plugin.Shared.PluginEnvironment.TaskOutputDir(taskId);
+        Directory.CreateDirectory(outputDir);
+
+        Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 5, "starting");
+
+        var archiveExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ".zip", ".rar", ".7z", ".tar", ".gz", ".bz2", ".tgz", ".tbz2",
+        };
+
+        var archiveFiles = Directory.GetFiles(inputDir, "*", SearchOption.TopDirectoryOnly)
+            .Where(f => archiveExtensions.Contains(Path.GetExtension(f)))
+            .ToArray();
+
+        if (archiveFiles.Length == 0)
+        {
+            await Cyrovex.Plugin.Shared.AfterActionWriter.WriteErrorAsync(taskId, outputDir, "No archive files found");
+            Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 0, "error", isError: true, error: "No archive files");
+            return;
+        }
+
+        var password = opts.Password;
+
+        Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 20, "extracting");
+        try
+        {
+            var service = new ArchiveExtractService();
+            var results = service.Execute(archiveFiles, outputDir, password);
+            if (results.Length == 1)
+            {
+                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(results[0]));
+            }
+            else
+            {
+                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteMultipleAsync(taskId, outputDir, results.Select(Path.GetFileName).ToArray());
+            }
+        }
+        catch (Exception ex)
+        {
+            await Cyrovex.Plugin.Shared.AfterActionWriter.WriteErrorAsync(taskId, outputDir, ex.Message);
+            Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 0, "error", isError: true, error: ex.Message);
+            return;
+        }
+
+        Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 100, "done", isComplete: true);
+    }
+}
+
+public class ArchiveExtractService
+{
+    public string[] Execute(string[] archiveFiles, string outputDir, string? password)
+    {
+        var beforeFiles = new HashSet<string>(Directory.GetFiles(outputDir, "*", SearchOption.AllDirectories));
+        foreach (var archivePath in archiveFiles)
+        {
+            var ext = Path.GetExtension(archivePath).ToLowerInvariant();
+            switch (ext)
+            {
+                case ".zip" when string.IsNullOrEmpty(password):
+                    System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, outputDir, overwriteFiles: true);
+                    break;
+                default:
+                {
+                    var readerOptions = new SharpCompress.Readers.ReaderOptions();
+                    if (!string.IsNullOrEmpty(password))
+                    {
+                        readerOptions.Password = password;
+                    }
+
+                    using var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(archivePath, readerOptions);
+                    foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
+                    {
+                        entry.WriteToDirectory(outputDir, new SharpCompress.Common.ExtractionOptions
+                        {
+                            ExtractFullPath = false,
+                            Overwrite = true,
+                        });
+                    }
+
+                    break;
+                }
+            }
+        }
+
+        return Directory.GetFiles(outputDir, "*", SearchOption.AllDirectories)
+            .Where(f => !beforeFiles.Contains(f))
+            .ToArray();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Cyrovex.Entities.Llm;
+
+public enum LlmOwner
+{
+    Ep,
+    Dw
+}

@@ -1,0 +1,8 @@
+namespace Cyrovex.Plugin.Shared;
+
+public enum PluginInputKind
+{
+    CommandLine,
+    Base64,
+    Help
+}

@@ -1,0 +1,32 @@
+namespace Cyrovex.Plugin.Shared;
+
+/// <summary>
+/// Resolves the input/output directories a Job Container plugin works within.
+/// In production the base paths are provided as container environment variables
+/// (PLUGIN_INPUT_DIR / PLUGIN_OUTPUT_DIR), normally pointing at a volume mount.
+/// </summary>
+public static class PluginEnvironment
+{
+    public static string InputDirectory =>
+        Environment.GetEnvironmentVariable("PLUGIN_INPUT_DIR")
+        ?? Path.Combine(Path.GetTempPath(), "cyrovex", "input");
+
+    public static string OutputDirectory =>
+        Environment.GetEnvironmentVariable("PLUGIN_OUTPUT_DIR")
+        ?? Path.Combine(Path.GetTempPath(), "cyrovex", "output");
+
+    public static string TaskInputDir(string taskId) => CombineWithin(InputDirectory, taskId);
+    public static string TaskOutputDir(string taskId) => CombineWithin(OutputDirectory, taskId);
+
+    private static string CombineWithin(string baseDir, string taskId)
+    {
+        var root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
+        var full = Path.GetFullPath(Path.Combine(root, taskId));
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (!full.StartsWith(prefix, StringComparison.Ordinal))
+        {
+            throw new ArgumentException($"Task id '{taskId}' does not resolve to a folder inside {baseDir}.", nameof(taskId));
+        }
+        return Path.Combine(baseDir, taskId);
+    }
+}

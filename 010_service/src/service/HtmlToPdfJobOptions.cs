@@ -1,0 +1,5 @@
+namespace Cyrovex.HtmlToPdf;
+
+public sealed class HtmlToPdfJobOptions
+{
+}

@@ -1,0 +1,9 @@
+namespace Cyrovex.Plugin.Shared
+{
+    public enum PluginInputKind
+    {
+        CommandLine,
+        Base64,
+        Help
+    }
+}

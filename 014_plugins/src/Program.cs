@@ -1,0 +1,29 @@
+using Cyrovex.Plugin.Shared;
+
+internal class Program
+{
+    static int Main(string[] args) => RunAsync(args).GetAwaiter().GetResult();
+
+    static async Task<int> RunAsync(string[] args)
+    {
+        if (File.Exists("./cyrovex.lic"))
+            Cyrovex.License.Set("./cyrovex.lic");
+
+        return await PluginHost.RunAsync<Cyrovex.PdfSaveAs.PdfSaveAsJobOptions>(args, "pdf-saveas", Cyrovex.PdfSaveAs.PdfSaveAsHandler.ExecuteAsync);
+    }
+}
+
+namespace Cyrovex.PdfSaveAs
+{
+    public sealed class PdfSaveAsJobOptions
+    {
+        [CliOption("output-type", Help = "Alternate format key; overrides output-format when it is the default.")]
+        public string? OutputType { get; set; }
+
+        [CliOption("extract-ocr-sublayer-only", Help = "Export only the OCR text sublayer.")]
+        public bool ExtractOcrSublayerOnly { get; set; }
+
+        [CliOption("output-format", Help = "Target format (default 'docx').")]
+        public string OutputFormat { get; set; } = "docx";
+    }
+}

@@ -1,0 +1,2 @@
+namespace Cyrovex.Entities.Llm;
+public enum LlmOwner { Ep, Dw }

@@ -1,0 +1,20 @@
+using System.Text.Json;
+
+namespace Cyrovex.Plugin.Shared
+{
+    public static class StatusReporter
+    {
+        public static void Report(string taskId, double progressPercent, string step,
+            bool isComplete = false, bool isError = false, string? error = null)
+        {
+            try
+            {
+                var dir = PluginEnvironment.TaskOutputDir(taskId);
+                Directory.CreateDirectory(dir);
+                var data = new { taskId, step, progressPercent, isComplete, isError, error, updatedAt = DateTime.UtcNow };
+                File.WriteAllText(Path.Combine(dir, "status.json"), JsonSerializer.Serialize(data));
+            }
+            catch { /* never block plugin execution due to status failure */ }
+        }
+    }
+}

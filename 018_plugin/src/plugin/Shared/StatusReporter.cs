@@ -1,0 +1,21 @@
+using System;
+using System.IO;
+using System.Text.Json;
+
+namespace Cyrovex.Plugin.Shared;
+
+public static class StatusReporter
+{
+    public static void Report(string taskId, double progressPercent, string step,
+        bool isComplete = false, bool isError = false, string? error = null)
+    {
+        try
+        {
+            var dir = PluginEnvironment.TaskOutputDir(taskId);
+            Directory.CreateDirectory(dir);
+            var status = new { taskId, step, progressPercent, isComplete, isError, error, updatedAtUtc = DateTime.UtcNow };
+            File.WriteAllText(Path.Combine(dir, "status.json"), JsonSerializer.Serialize(status));
+        }
+        catch { /* non-fatal */ }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cyrovex.OptionsShared.Models.Response
+{
+    public enum FileProcessingErrorCode
+    {
+        OK = 0,
+
+        NoSearchResults = 10001
+    }
+}

@@ -1,0 +1,10 @@
+using Cyrovex.Plugin.Shared;
+using Cyrovex.SplitDoc;
+
+if (File.Exists("./cyrovex.lic"))
+{
+    Cyrovex.License.Set("./cyrovex.lic");
+}
+
+var exitCode = await PluginHost.RunAsync<SplitDocJobOptions>(args, "split-doc", SplitDocHandler.ExecuteAsync);
+return exitCode;

@@ -1,0 +1,8 @@
+namespace Cyrovex.Entities.Llm
+{
+    public enum LlmOwner
+    {
+        Ep,
+        Dw,
+    }
+}

@@ -1,0 +1,47 @@
+using System.Diagnostics;
+namespace Cyrovex.TesseractOcr;
+
+/// <summary>Runs the tesseract command line once per input image and collects the produced output files.</summary>
+public class TesseractOcrService
+{
+    public async Task<string[]> ExecuteAsync(string[] inputFiles, string outputDir, string language, string outputMode, CancellationToken ct)
+    {
+        var results = new List<string>();
+        var tessMode = outputMode.ToLowerInvariant() switch
+        {
+            "txt" => "txt",
+            "pdf" => "pdf",
+            _ => "hocr"
+        };
+
+        foreach (var inputFile in inputFiles)
+        {
+            var outputBase = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile));
+            var psi = new ProcessStartInfo
+            {
+                FileName = "tesseract",
+                ArgumentList = { inputFile, outputBase, "--oem", "1", "-l", language, tessMode },
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            psi.Environment["OMP_THREAD_LIMIT"] = "1";
+
+            using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start tesseract");
+            await proc.WaitForExitAsync(ct);
+            if (proc.ExitCode != 0)
+            {
+                var stderr = await proc.StandardError.ReadToEndAsync(ct);
+                throw new InvalidOperationException($"tesseract exited {proc.ExitCode}: {stderr}");
+            }
+
+            var extension = tessMode == "hocr" ? ".hocr" : tessMode == "pdf" ? ".pdf" : ".txt";
+            var outputFile = outputBase + extension;
+            if (File.Exists(outputFile))
+                results.Add(outputFile);
+        }
+
+        return results.ToArray();
+    }
+}
