@@ -1,5 +1,3 @@
-using Cyrovex.Core.Infrastructure.InfraHelpers;
-
 namespace Cyrovex.Plugin.Shared
 {
     public enum PluginInputKind

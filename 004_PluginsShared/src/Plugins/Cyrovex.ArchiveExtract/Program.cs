@@ -74,7 +74,7 @@ public class ArchiveExtractService
                     var readerOptions = new SharpCompress.Readers.ReaderOptions();
                     if (!string.IsNullOrEmpty(password))
                     {
-                        readerOptions.Password = password;
+                        readerOptions = readerOptions with { Password = password };
                     }
 
                     using var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(archivePath, readerOptions);

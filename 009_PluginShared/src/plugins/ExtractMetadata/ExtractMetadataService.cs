@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Cyrovex.Pdf.Extract;
 
 namespace Cyrovex.ExtractMetadata;
 

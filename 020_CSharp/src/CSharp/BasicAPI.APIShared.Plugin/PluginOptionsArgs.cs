@@ -23,8 +23,6 @@ public sealed class CliOptionAttribute : Attribute
     public string? Help { get; set; }
 }
 
-public enum PluginInputKind { Help, Base64, CommandLine }
-
 public sealed class PluginInputResult<T>
 {
     public required PluginInputKind Kind { get; init; }

@@ -1,9 +1,0 @@
-namespace Cyrovex.Plugin.Shared
-{
-    public enum PluginInputKind
-    {
-        CommandLine,
-        Base64,
-        Help,
-    }
-}
