@@ -27,6 +27,7 @@ public sealed class PluginTask
     public string InputDir => Path.Combine(_root, "input", Id);
     public string OutputDir => Path.Combine(_root, "output", Id);
     public Dictionary<string, string> Environment { get; } = new();
+    public string? WorkingDirectory { get; set; }
 
     public string Input(string name) => Path.Combine(InputDir, name);
     public string Output(string name) => Path.Combine(OutputDir, name);
@@ -37,7 +38,7 @@ public sealed class PluginTask
 
     public (int ExitCode, string StdOut, string StdErr) RunRaw(string assembly, string? stdin, params string[] args)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false, WorkingDirectory = WorkingDirectory ?? "" };
         psi.ArgumentList.Add(PluginPath(assembly));
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         psi.Environment["PLUGIN_INPUT_DIR"] = Path.Combine(_root, "input");

@@ -28,7 +28,7 @@ public class AssemblyChatService
             throw new InvalidOperationException("No DLL file found and no NuGet package specified");
         }
 
-        var binPath = "AssemblyChat.dll";
+        var binPath = Path.GetFullPath("AssemblyChat.dll");
         if (File.Exists(binPath))
         {
             var args = new List<string> { binPath, "scan", dllFile ?? "", "--output", outputDir };
