@@ -54,4 +54,18 @@ public class ArchiveTests
         Assert.Equal("zipped", File.ReadAllText(task.Output("z.txt")));
         Assert.Equal("tarred", File.ReadAllText(task.Output("t.txt")));
     }
+
+    [Fact]
+    public void ExtractZipReportsPathsInsideFolders()
+    {
+        var task = new PluginTask();
+        using (var zip = ZipFile.Open(task.Input("docs.zip"), ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("docs/a.txt").Open())) writer.Write("in a folder");
+            using (var writer = new StreamWriter(zip.CreateEntry("top.txt").Open())) writer.Write("at the top");
+        }
+        var files = task.RunOk("Cyrovex.ArchiveExtract");
+        Assert.Equal([Path.Combine("docs", "a.txt"), "top.txt"], files.Order());
+        Assert.All(files, f => Assert.True(File.Exists(task.Output(f))));
+    }
 }

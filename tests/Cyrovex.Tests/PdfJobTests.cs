@@ -60,6 +60,20 @@ public class PdfJobTests
     }
 
     [Fact]
+    public void SplitDocAtABoundaryAndCombinedRanges()
+    {
+        var task = new PluginTask();
+        PluginTask.MakePdf(task.Input("doc.pdf"), Enumerable.Range(1, 10).Select(i => $"Page{i}").ToArray());
+
+        var parts = task.RunOk("Cyrovex.SplitDoc", "--split-type", "3", "--parameters", "4");
+        Assert.Equal(["Page1", "Page2", "Page3"], PluginTask.PdfPages(task.Output(parts[0])));
+        Assert.Equal("Page4", PluginTask.PdfPages(task.Output(parts[1]))[0]);
+
+        var combined = task.RunOk("Cyrovex.SplitDoc", "--split-type", "5", "--parameters", "2-3,6");
+        Assert.Equal(["Page2", "Page3", "Page6"], PluginTask.PdfPages(task.Output(combined.Single())));
+    }
+
+    [Fact]
     public void DocAnalyzeTellsTextFromBlankPages()
     {
         var withText = new PluginTask();

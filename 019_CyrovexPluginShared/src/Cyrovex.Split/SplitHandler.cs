@@ -31,7 +31,8 @@ public static class SplitHandler
         try
         {
             var service = new SplitService();
-            service.Execute(inputPath, null, outputDir, opts.Page, opts.Range, opts.SavePattern);
+            var pageFile = opts.Page > 0 ? Path.Combine(outputDir, opts.SavePattern.Replace("[N]", opts.Page.ToString())) : null;
+            service.Execute(inputPath, pageFile, outputDir, opts.Page, opts.Range, opts.SavePattern);
         }
         catch (Exception ex)
         {

@@ -38,11 +38,11 @@ public static class ArchiveExtractHandler
             var results = service.Execute(archiveFiles, outputDir, password);
             if (results.Length == 1)
             {
-                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(results[0]));
+                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetRelativePath(outputDir, results[0]));
             }
             else
             {
-                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteMultipleAsync(taskId, outputDir, results.Select(Path.GetFileName).ToArray());
+                await Cyrovex.Plugin.Shared.AfterActionWriter.WriteMultipleAsync(taskId, outputDir, results.Select(r => Path.GetRelativePath(outputDir, r)).ToArray());
             }
         }
         catch (Exception ex)

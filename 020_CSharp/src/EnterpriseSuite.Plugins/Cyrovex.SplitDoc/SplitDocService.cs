@@ -95,7 +95,7 @@ public class SplitDocService
     private static string[] SplitAtBoundary(
         string[] pageFiles, string baseName, string outputDir, int pageCount, string? parameters)
     {
-        int split = int.TryParse(parameters, out int s) ? s : pageCount / 2;
+        int split = int.TryParse(parameters, out int s) ? s - 1 : pageCount / 2;
         split = Math.Max(1, Math.Min(split, pageCount - 1));
         var outputs = new List<string>();
         var part1 = pageFiles.Take(split).ToArray();
@@ -119,6 +119,7 @@ public class SplitDocService
         string? parameters, bool mergeEachRange)
     {
         var ranges = ParseRanges(parameters ?? "", pageCount);
+        if (mergeEachRange) ranges = [ranges.SelectMany(r => r).ToList()];
         var outputs = new List<string>();
         int rangeCount = 1;
 

@@ -17,6 +17,8 @@ public class SplitService
         if (!File.Exists(inputFile))
             throw new FileNotFoundException("Input PDF file not found", inputFile);
             
+        // The split fills output i with page i: pages not asked for go to a scratch folder.
+        string scratch = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         string[] outputFiles;
         if (page > 0)
         {
@@ -24,7 +26,7 @@ public class SplitService
             if (string.IsNullOrWhiteSpace(outputFile))
                 throw new ArgumentException("Output file must be specified for single page extraction", nameof(outputFile));
                 
-            outputFiles = new[] { outputFile };
+            outputFiles = Enumerable.Range(1, page).Select(p => p == page ? outputFile : Path.Combine(scratch, $"{p}.pdf")).ToArray();
         }
         else if (!string.IsNullOrWhiteSpace(range))
         {
@@ -33,7 +35,8 @@ public class SplitService
                 throw new ArgumentException("Output folder must be specified for range extraction", nameof(outputFolder));
                 
             var pagesToExtract = ParseRange(range, GetPageCount(inputFile));
-            outputFiles = pagesToExtract.Select(p => Path.Combine(outputFolder, savePattern.Replace("[N]", p.ToString()))).ToArray();
+            outputFiles = Enumerable.Range(1, pagesToExtract.Max()).Select(p => pagesToExtract.Contains(p)
+                ? Path.Combine(outputFolder, savePattern.Replace("[N]", p.ToString())) : Path.Combine(scratch, $"{p}.pdf")).ToArray();
         }
         else if (!string.IsNullOrWhiteSpace(outputFolder))
         {
@@ -87,79 +90,17 @@ public class SplitService
             Console.Error.WriteLine($"Error splitting PDF: {ex.Message}");
             throw;
         }
+        finally
+        {
+            if (Directory.Exists(scratch)) Directory.Delete(scratch, true);
+        }
     }
     
     private int GetPageCount(string pdfPath)
     {
-        using (var fileStream = new FileStream(pdfPath, FileMode.Open, FileAccess.Read))
-        using (var streamReader = new StreamReader(fileStream))
-        {
-            string line;
-            bool foundTrailer = false;
-            bool foundRootPagesRef = false;
-            long rootPagesObjNum = -1;
-            
-            // First, scan for the trailer dictionary that references the root pages object
-            while ((line = streamReader.ReadLine()) != null)
-            {
-                if (line.Contains("trailer"))
-                {
-                    foundTrailer = true;
-                }
-                else if (foundTrailer && line.Contains("/Pages "))
-                {
-                    var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 3 && parts[0] == "/Pages".Trim())
-                    {
-                        rootPagesObjNum = long.Parse(parts[1]);
-                        foundRootPagesRef = true;
-                        break;
-                    }
-                }
-            }
-            
-            if (!foundRootPagesRef)
-            {
-                throw new InvalidOperationException("Could not find root pages object in PDF");
-            }
-            
-            // Reset to the beginning
-            fileStream.Seek(0, SeekOrigin.Begin);
-            streamReader.DiscardBufferedData();
-            
-            // Now scan for the root pages object
-            bool foundPagesObj = false;
-            string objectHeader = $"{rootPagesObjNum} 0 obj";
-            
-            while ((line = streamReader.ReadLine()) != null)
-            {
-                if (line.Contains(objectHeader))
-                {
-                    foundPagesObj = true;
-                }
-                else
-                {
-                    if (foundPagesObj && line.Contains("/Count "))
-                    {
-                        int countStart = line.IndexOf("/Count ") + "/Count ".Length;
-                        int countEnd = line.IndexOfAny(new[] { ' ', '/', '>' }, countStart);
-                        if (countEnd == -1) countEnd = line.Length;
-                        
-                        string countStr = line.Substring(countStart, countEnd - countStart).Trim();
-                        if (int.TryParse(countStr, out int count))
-                        {
-                            return count;
-                        }
-                    }
-                    if (foundPagesObj && line.Contains("endobj"))
-                    {
-                        break;
-                    }
-                }
-            }
-            
-            throw new InvalidOperationException("Could not determine page count from PDF structure");
-        }
+        var extractOptions = new ExtractTextOptions(TextFormattingMode.Raw);
+        extractOptions.AddInput(new FileDataSource(pdfPath));
+        return PdfExtractor.Extract(extractOptions).ResultCollection.Count;
     }
     
     private List<int> ParseRange(string range, int maxPages)
