@@ -124,7 +124,7 @@ public sealed class PluginTask
     private static string FindRepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Cyrovex.sln"))) dir = dir.Parent!;
+        while (!File.Exists(Path.Combine(dir.FullName, "Cyrovex.slnx"))) dir = dir.Parent!;
         return dir.FullName;
     }
 }
