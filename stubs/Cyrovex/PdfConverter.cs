@@ -99,7 +99,7 @@ public static class PdfConverter
     public static ResultContainer Convert(PdfToPdfAOptions options)
     {
         var part = options.PdfAVersion switch { PdfAStandardVersion.PDF_A_2B => 2, PdfAStandardVersion.PDF_A_3B => 3, _ => 1 };
-        ExternalTool.Run("gs", [$"-dPDFA={part}", "-dBATCH", "-dNOPAUSE", "-dQUIET", "-dNOSAFER", "-sDEVICE=pdfwrite", "-dPDFACompatibilityPolicy=1",
+        ExternalTool.Run("gs", [$"-dPDFA={part}", "-dBATCH", "-dNOPAUSE", "-dQUIET", "-sDEVICE=pdfwrite", "-dPDFACompatibilityPolicy=1",
             "-sColorConversionStrategy=RGB", $"-sOutputFile={options.OutputPath}", options.Inputs[0].Path]);
         return ResultContainer.OfFiles([options.OutputPath]);
     }
