@@ -1,7 +1,6 @@
 // Stand-in for the Cyrovex document SDK's PDF text extraction, split, merge and table
 // operations, handed on to the PdfPig package.
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -65,8 +64,8 @@ public static class PdfManager
         using var document = PdfDocument.Open(File.ReadAllBytes(options.Inputs[0].Path));
         using var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var size = document.NumberOfPages > 0 ? document.GetPage(1) : null;
-        var (width, height) = size == null ? (595.0, 842.0) : (size.Width, size.Height);
+        var firstPage = document.NumberOfPages > 0 ? document.GetPage(1) : null;
+        var (width, height) = firstPage == null ? (595.0, 842.0) : (firstPage.Width, firstPage.Height);
 
         void AddTablePages()
         {
