@@ -96,13 +96,19 @@ public class PdfJobTests
     {
         var task = new PluginTask();
         PluginTask.MakePdf(task.Input("base.pdf"), "Base1", "Base2");
-        MakeXlsx(task.Input("data.xlsx"), ["Name", "Qty"], ["Apples", "12"], ["Pears", "7"]);
+        MakeXlsx(task.Input("data.xlsx"), ["Name", "Colour", "Qty"], ["Apples", "red", "12"], ["Pears", null, "7"]);
 
         Assert.Equal(["base.pdf"], task.RunOk("Cyrovex.AddTable"));
         var pages = PluginTask.PdfPages(task.Output("base.pdf"));
         Assert.Equal(3, pages.Length);
         Assert.Equal("Base1", pages[0]);
         foreach (var cell in new[] { "Name", "Qty", "Apples", "12", "Pears", "7" }) Assert.Contains(cell, pages[2]);
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(task.Output("base.pdf")))
+        {
+            // Pears has no Colour cell: its 7 still stands under Qty.
+            var left = pdf.GetPage(3).GetWords().ToDictionary(w => w.Text, w => w.BoundingBox.Left);
+            Assert.Equal(left["Qty"], left["7"]);
+        }
 
         task.RunOk("Cyrovex.AddTable", "--insert-page-before", "1");
         pages = PluginTask.PdfPages(task.Output("base.pdf"));
@@ -110,17 +116,17 @@ public class PdfJobTests
         Assert.Equal(["Base1", "Base2"], pages[1..]);
     }
 
-    /// <summary>An .xlsx whose cells are shared strings, as spreadsheet programs write them.</summary>
-    private static void MakeXlsx(string path, params string[][] rows)
+    /// <summary>An .xlsx whose cells are shared strings, as spreadsheet programs write them; a null cell is left out.</summary>
+    private static void MakeXlsx(string path, params string?[][] rows)
     {
         using var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
         var workbook = doc.AddWorkbookPart();
         workbook.Workbook = new Workbook(new Sheets());
-        var strings = rows.SelectMany(r => r).Distinct().ToList();
+        var strings = rows.SelectMany(r => r).OfType<string>().Distinct().ToList();
         workbook.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(strings.Select(s => new SharedStringItem(new Text(s))));
         var sheet = workbook.AddNewPart<WorksheetPart>();
-        sheet.Worksheet = new Worksheet(new SheetData(rows.Select(r => new Row(r.Select(v =>
-            new Cell { DataType = CellValues.SharedString, CellValue = new CellValue(strings.IndexOf(v).ToString()) })))));
+        sheet.Worksheet = new Worksheet(new SheetData(rows.Select((r, y) => new Row(r.Select((v, x) => (v, x)).Where(c => c.v != null).Select(c =>
+            new Cell { CellReference = $"{(char)('A' + c.x)}{y + 1}", DataType = CellValues.SharedString, CellValue = new CellValue(strings.IndexOf(c.v).ToString()) })))));
         workbook.Workbook.Sheets!.Append(new Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = "Sheet1" });
     }
 }

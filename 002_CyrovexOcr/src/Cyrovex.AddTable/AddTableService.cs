@@ -105,8 +105,10 @@ namespace Cyrovex.AddTable
                 int colCount = 0;
                 foreach (var cell in row.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>())
                 {
+                    if (cell.CellReference?.Value != null) colCount = GetColumnIndex(cell.CellReference.Value);
                     if (colCount++ >= maxColumns) break;
 
+                    while (rowCells.Count < colCount - 1) rowCells.Add("");
                     string cellValue = GetCellValue(cell, sharedStringTable);
                     rowCells.Add(cellValue);
                 }
@@ -115,6 +117,17 @@ namespace Cyrovex.AddTable
             }
 
             return rows;
+        }
+
+        private static int GetColumnIndex(string cellReference)
+        {
+            int index = 0;
+            foreach (var letter in cellReference.TakeWhile(char.IsLetter))
+            {
+                index = index * 26 + char.ToUpperInvariant(letter) - 'A' + 1;
+            }
+
+            return index - 1;
         }
 
         private static string GetCellValue(DocumentFormat.OpenXml.Spreadsheet.Cell cell,
