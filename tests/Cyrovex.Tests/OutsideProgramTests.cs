@@ -38,6 +38,9 @@ public class OutsideProgramTests
         Assert.Equal(["invoice.txt", "note.txt"], task.RunOk("Cyrovex.TesseractOcr", "--output-mode", "txt"));
         Assert.Contains("Invoice number 4711", File.ReadAllText(task.Output("invoice.txt")));
         Assert.Contains("Delivery note 815", File.ReadAllText(task.Output("note.txt")));
+
+        task.UseNoisyTesseract();
+        Assert.Equal(["invoice.hocr", "note.hocr"], task.RunOk("Cyrovex.TesseractOcr"));
     }
 
     [Fact]

@@ -53,6 +53,16 @@ public sealed class PluginTask
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 
+    /// <summary>Puts a tesseract first on the task's PATH that writes 200 KB to stderr, more than a pipe holds, then runs the real one.</summary>
+    public void UseNoisyTesseract()
+    {
+        var script = Path.Combine(_root, "bin", "tesseract");
+        Directory.CreateDirectory(Path.GetDirectoryName(script)!);
+        File.WriteAllText(script, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' w >&2\nexec /usr/bin/tesseract \"$@\"\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment["PATH"] = Path.GetDirectoryName(script) + ":" + System.Environment.GetEnvironmentVariable("PATH");
+    }
+
     /// <summary>The task's &lt;taskId&gt;.json.</summary>
     public JsonElement Result()
     {

@@ -51,6 +51,9 @@ public class RenderingTests
         var text = string.Join(" ", PluginTask.PdfPages(task.Output("scan_ocr.pdf")));
         Assert.Contains("Invoice", text);
         Assert.Contains("4711", text);
+
+        task.UseNoisyTesseract();
+        Assert.Equal(["scan_ocr.pdf"], task.RunOk("Cyrovex.OcrSearchable"));
     }
 }
 

@@ -29,10 +29,13 @@ public class TesseractOcrService
             psi.Environment["OMP_THREAD_LIMIT"] = "1";
 
             using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start tesseract");
+            var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
+            var stderrTask = proc.StandardError.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
+            await stdoutTask;
             if (proc.ExitCode != 0)
             {
-                var stderr = await proc.StandardError.ReadToEndAsync(ct);
+                var stderr = await stderrTask;
                 throw new InvalidOperationException($"tesseract exited {proc.ExitCode}: {stderr}");
             }
 

@@ -72,6 +72,9 @@ public class OcrSearchableService
             Environment = { ["OMP_THREAD_LIMIT"] = "1" }
         };
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start tesseract");
+        var stderrTask = p.StandardError.ReadToEndAsync();
+        p.StandardOutput.ReadToEnd();
+        stderrTask.Wait();
         p.WaitForExit();
     }
 
