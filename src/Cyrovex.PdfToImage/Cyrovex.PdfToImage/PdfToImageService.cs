@@ -27,8 +27,7 @@ public class PdfToImageService
                     if (pageList != null) pngOpts.PageList = pageList;
                     pngOpts.AddInput(new FileDataSource(inputFile));
                     pngOpts.AddOutput(new DirectoryDataSource(outputDir));
-                    var r1 = PdfConverter.Convert(pngOpts);
-                    outputs.AddRange(CollectFiles(r1));
+                    outputs.AddRange(CollectFiles(PdfConverter.Convert(pngOpts)));
                     break;
 
                 case "tiff" or "tif":
@@ -36,8 +35,7 @@ public class PdfToImageService
                     if (pageList != null) tiffOpts.PageList = pageList;
                     tiffOpts.AddInput(new FileDataSource(inputFile));
                     tiffOpts.AddOutput(new DirectoryDataSource(outputDir));
-                    var r2 = PdfConverter.Convert(tiffOpts);
-                    outputs.AddRange(CollectFiles(r2));
+                    outputs.AddRange(CollectFiles(PdfConverter.Convert(tiffOpts)));
                     break;
 
                 default:
@@ -45,8 +43,7 @@ public class PdfToImageService
                     if (pageList != null) jpegOpts.PageList = pageList;
                     jpegOpts.AddInput(new FileDataSource(inputFile));
                     jpegOpts.AddOutput(new DirectoryDataSource(outputDir));
-                    var r3 = PdfConverter.Convert(jpegOpts);
-                    outputs.AddRange(CollectFiles(r3));
+                    outputs.AddRange(CollectFiles(PdfConverter.Convert(jpegOpts)));
                     break;
             }
         }
