@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using Cyrovex;
-using Cyrovex.AddTable;
 
 namespace Cyrovex.AddTable
 {
@@ -109,8 +108,7 @@ namespace Cyrovex.AddTable
                     if (colCount++ >= maxColumns) break;
 
                     while (rowCells.Count < colCount - 1) rowCells.Add("");
-                    string cellValue = GetCellValue(cell, sharedStringTable);
-                    rowCells.Add(cellValue);
+                    rowCells.Add(GetCellValue(cell, sharedStringTable));
                 }
 
                 rows.Add(rowCells);
