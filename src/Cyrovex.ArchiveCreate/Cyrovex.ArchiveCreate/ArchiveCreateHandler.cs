@@ -35,14 +35,11 @@ public static class ArchiveCreateHandler
             return;
         }
 
-        var outputName = opts.OutputName;
-        var format = opts.Format;
         StatusReporter.Report(taskId, 20, "creating archive");
 
-        string resultPath;
         try
         {
-            resultPath = new ArchiveCreateService().Execute(inputFiles, outputDir, outputName, format);
+            var resultPath = new ArchiveCreateService().Execute(inputFiles, outputDir, opts.OutputName, opts.Format);
             await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(resultPath));
         }
         catch (Exception ex)
@@ -53,6 +50,5 @@ public static class ArchiveCreateHandler
         }
 
         StatusReporter.Report(taskId, 100, "done", isComplete: true);
-        return;
     }
 }
