@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SharpCompress.Archives;
 
 namespace Cyrovex.ArchiveExtract;
 
@@ -29,13 +28,10 @@ public static class ArchiveExtractHandler
             return;
         }
 
-        var password = opts.Password;
-
         Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 20, "extracting");
         try
         {
-            var service = new ArchiveExtractService();
-            var results = service.Execute(archiveFiles, outputDir, password);
+            var results = new ArchiveExtractService().Execute(archiveFiles, outputDir, opts.Password);
             if (results.Length == 1)
             {
                 await Cyrovex.Plugin.Shared.AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetRelativePath(outputDir, results[0]));
@@ -53,47 +49,5 @@ public static class ArchiveExtractHandler
         }
 
         Cyrovex.Plugin.Shared.StatusReporter.Report(taskId, 100, "done", isComplete: true);
-    }
-}
-
-public class ArchiveExtractService
-{
-    public string[] Execute(string[] archiveFiles, string outputDir, string? password)
-    {
-        var beforeFiles = new HashSet<string>(Directory.GetFiles(outputDir, "*", SearchOption.AllDirectories));
-        foreach (var archivePath in archiveFiles)
-        {
-            var ext = Path.GetExtension(archivePath).ToLowerInvariant();
-            switch (ext)
-            {
-                case ".zip" when string.IsNullOrEmpty(password):
-                    System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, outputDir, overwriteFiles: true);
-                    break;
-                default:
-                {
-                    var readerOptions = new SharpCompress.Readers.ReaderOptions();
-                    if (!string.IsNullOrEmpty(password))
-                    {
-                        readerOptions = readerOptions with { Password = password };
-                    }
-
-                    using var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(archivePath, readerOptions);
-                    foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
-                    {
-                        entry.WriteToDirectory(outputDir, new SharpCompress.Common.ExtractionOptions
-                        {
-                            ExtractFullPath = false,
-                            Overwrite = true,
-                        });
-                    }
-
-                    break;
-                }
-            }
-        }
-
-        return Directory.GetFiles(outputDir, "*", SearchOption.AllDirectories)
-            .Where(f => !beforeFiles.Contains(f))
-            .ToArray();
     }
 }

@@ -193,8 +193,8 @@ public static class PluginInput
     /// Reads the options straight from the incoming task JSON (property names
     /// matched case-insensitively).
     /// </summary>
-    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
-    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
+    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
+    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
     private static T DeserializeTask<[DynamicallyAccessedMembers(Bindable)] T>(string json)
     {
         var opts = new JsonSerializerOptions
