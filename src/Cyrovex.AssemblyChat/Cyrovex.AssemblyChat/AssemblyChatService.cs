@@ -31,8 +31,8 @@ public class AssemblyChatService
         var binPath = Path.GetFullPath("AssemblyChat.dll");
         if (File.Exists(binPath))
         {
-            var args = new List<string> { binPath, "scan", dllFile ?? "", "--output", outputDir };
-            if (generateSvg) args.Add("--svg");
+            var scanArgs = new List<string> { binPath, "scan", dllFile ?? "", "--output", outputDir };
+            if (generateSvg) scanArgs.Add("--svg");
 
             var chatArgs = new List<string> { binPath, "chat", outputDir, "--question", query, "--format", "markdown" };
             if (alt != null) chatArgs.AddRange(new[] { "--alt", alt.Value.ToString() });
@@ -41,7 +41,7 @@ public class AssemblyChatService
             {
                 "stats" => new List<string> { binPath, "stats", dllFile ?? "" },
                 "chat" => chatArgs,
-                _ => args
+                _ => scanArgs
             };
             var psi = new ProcessStartInfo { FileName = "dotnet", RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = outputDir };
             foreach (var arg in cmd)
