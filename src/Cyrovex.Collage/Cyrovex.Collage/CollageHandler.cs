@@ -30,17 +30,11 @@ public static class CollageHandler
             return;
         }
 
-        var pageSizeName = opts.PageSizeName;
-        var title = opts.Title;
-        var maxPerPage = opts.MaxImagesPerPage;
-
         StatusReporter.Report(taskId, 20, "creating collage");
 
-        string resultFilePath;
         try
         {
-            var svc = new CollageService();
-            resultFilePath = svc.Execute(imageFiles, outputDir, pageSizeName, title, maxPerPage);
+            var resultFilePath = new CollageService().Execute(imageFiles, outputDir, opts.PageSizeName, opts.Title, opts.MaxImagesPerPage);
             await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(resultFilePath));
         }
         catch (Exception ex)
