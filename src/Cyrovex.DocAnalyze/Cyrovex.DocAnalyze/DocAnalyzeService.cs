@@ -20,10 +20,10 @@ namespace Cyrovex.DocAnalyze
             var fileInfo = new FileInfo(inputFile);
             var options = new ExtractTextOptions(TextFormattingMode.Raw);
             options.AddInput(new FileDataSource(inputFile));
-            var resultCollection = PdfExtractor.Extract(options);
+            var extractResult = PdfExtractor.Extract(options);
 
-            var pageCount = Math.Max(1, resultCollection.ResultCollection.Count);
-            var hasText = resultCollection.ResultCollection.Any(r => !string.IsNullOrWhiteSpace(r.ToString()));
+            var pageCount = Math.Max(1, extractResult.ResultCollection.Count);
+            var hasText = extractResult.ResultCollection.Any(r => !string.IsNullOrWhiteSpace(r.ToString()));
 
             return new DocAnalysisResult
             {
