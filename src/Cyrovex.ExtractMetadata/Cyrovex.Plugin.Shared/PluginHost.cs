@@ -5,12 +5,12 @@ namespace Cyrovex.Plugin.Shared;
 public static class PluginHost
 {
     // Bindable options T are made reachable for trimming/AOT via the inline signature
-    // attribute (ADR-0012 step 3g); the framework enforces it at every call site.
+    // attribute; the framework enforces it at every call site.
     private const DynamicallyAccessedMemberTypes Bindable =
         DynamicallyAccessedMemberTypes.PublicParameterlessConstructor
       | DynamicallyAccessedMemberTypes.PublicProperties;
 
-    public static async Task<int> RunAsync<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicParameterlessConstructor | DynamicallyAccessedMemberTypes.PublicProperties)] T>(
+    public static async Task<int> RunAsync<[DynamicallyAccessedMembers(Bindable)] T>(
         string[] args, string name, Func<string, T, CancellationToken, Task> handler) where T : new()
     {
         // Pool mode: the container stays alive, receiving jobs on stdin.

@@ -10,23 +10,22 @@ public class ExtractMetadataService
 
         foreach (var inputFile in inputFiles)
         {
-            var rd = new Dictionary<string, string>();
+            var fileMetadata = new Dictionary<string, string>();
             var fileName = Path.GetFileName(inputFile);
-            rd["FileName"] = fileName;
-            rd["FileSize"] = new FileInfo(inputFile).Length.ToString();
+            fileMetadata["FileName"] = fileName;
+            fileMetadata["FileSize"] = new FileInfo(inputFile).Length.ToString();
             try
             {
                 var extractTextOptions = new ExtractTextOptions(TextFormattingMode.Raw);
                 extractTextOptions.AddInput(new FileDataSource(inputFile));
-                var text = PdfExtractor.Extract(extractTextOptions);
-                var pageCount = text.ResultCollection.Count;
-                rd["PageCount"] = pageCount.ToString();
+                var extractResult = PdfExtractor.Extract(extractTextOptions);
+                fileMetadata["PageCount"] = extractResult.ResultCollection.Count.ToString();
             }
             catch (Exception ex)
             {
-                rd["Error"] = ex.Message;
+                fileMetadata["Error"] = ex.Message;
             }
-            metadata.Add(rd);
+            metadata.Add(fileMetadata);
         }
 
         var outputFile = Path.Combine(outputDir, "metadata.json");

@@ -7,14 +7,14 @@ using System.Text.Json.Serialization;
 namespace Cyrovex.Plugin.Shared;
 
 // Bindable TOptions are made reachable at the PluginHost.RunAsync<T> call sites via
-// the inline DynamicallyAccessedMemberTypes on its type parameter (ADR-0012 step 3g).
+// the inline DynamicallyAccessedMemberTypes on its type parameter.
 public static class PluginInput
 {
     private const DynamicallyAccessedMemberTypes Bindable =
         DynamicallyAccessedMemberTypes.PublicParameterlessConstructor
       | DynamicallyAccessedMemberTypes.PublicProperties;
 
-    public static PluginInputResult<T> Bind<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicParameterlessConstructor | DynamicallyAccessedMemberTypes.PublicProperties)] T>(string[] args) where T : new()
+    public static PluginInputResult<T> Bind<[DynamicallyAccessedMembers(Bindable)] T>(string[] args) where T : new()
     {
         if (args.Any(a => a is "--help" or "-h" or "-?"))
         {
@@ -28,7 +28,7 @@ public static class PluginInput
         return BindFromArgs<T>(args);
     }
 
-    private static PluginInputResult<T> BindFromArgs<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicParameterlessConstructor | DynamicallyAccessedMemberTypes.PublicProperties)] T>(string[] args) where T : new()
+    private static PluginInputResult<T> BindFromArgs<[DynamicallyAccessedMembers(Bindable)] T>(string[] args) where T : new()
     {
         var bindable = GetBindable(typeof(T));
         var tokens = ParseTokens(args, out var explicitTaskId);
@@ -64,7 +64,7 @@ public static class PluginInput
         return new PluginInputResult<T> { Kind = PluginInputKind.CommandLine, Options = options, TaskId = explicitTaskId ?? NewId() };
     }
 
-    private static PluginInputResult<T> BindFromBase64<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicParameterlessConstructor | DynamicallyAccessedMemberTypes.PublicProperties)] T>(string base64) where T : new()
+    private static PluginInputResult<T> BindFromBase64<[DynamicallyAccessedMembers(Bindable)] T>(string base64) where T : new()
     {
         string json;
         try { json = Encoding.UTF8.GetString(Convert.FromBase64String(base64)); }
@@ -92,11 +92,10 @@ public static class PluginInput
 
     /// <summary>
     /// Base64 JSON binding via reflection (library-level + unannotated plugin Program.cs).
-    /// Replaced by source-gen JsonSerializerContext at the plugin tail (ADR-0012 step 3j).
     /// </summary>
-    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
-    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
-    private static T DeserializeTask<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicParameterlessConstructor | DynamicallyAccessedMemberTypes.PublicProperties)] T>(string json)
+    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
+    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
+    private static T DeserializeTask<[DynamicallyAccessedMembers(Bindable)] T>(string json)
     {
         var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         opts.Converters.Add(new JsonStringEnumConverter());

@@ -33,8 +33,7 @@ public static class ExtractMetadataHandler
 
         try
         {
-            var service = new ExtractMetadataService();
-            var outputFile = await service.ExecuteAsync(files, outputDir);
+            var outputFile = await new ExtractMetadataService().ExecuteAsync(files, outputDir);
             await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(outputFile));
         }
         catch (Exception ex)
