@@ -5,12 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace Cyrovex.OptionsShared.Models.Response;
 
-public enum FileProcessingErrorCode
-{
-    OK = 0,
-    NoSearchResults = 10001
-}
-
 public class FileResponse
 {
     public const string CompleteStatus = "Complete";
@@ -111,34 +105,5 @@ public class FileResponse
             Status = stepMessage,
             StatusCode = 203,
         };
-    }
-}
-
-public class FileSafeResult
-{
-    protected string? _localFilePath;
-
-    public bool IsSuccess { get; set; }
-
-    public string? id { get; set; }
-
-    public string? FileName { get; set; }
-
-    public string? UploadFileName { get; set; }
-
-    public string? idUpload { get; set; }
-
-    public long? FileLength => _localFilePath != null ? new FileInfo(_localFilePath).Length : null;
-
-    public string? GetLocalFilePath() => _localFilePath;
-
-    public FileSafeResult()
-    {
-        IsSuccess = true;
-    }
-
-    public FileSafeResult(string localFilePath) : this()
-    {
-        _localFilePath = localFilePath;
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Cyrovex.Plugin;
 
 namespace Cyrovex.HtmlToPdf;
 
@@ -17,6 +16,6 @@ public class HtmlToPdfService
 
         var result = HtmlConverter.Process(options);
         System.Console.WriteLine(string.Join("|", result.ResultCollection.Select(
-            or => $"string:{or.IsString}:stream:{or.IsStream}:file:{or.IsFile}")));
+            r => $"string:{r.IsString}:stream:{r.IsStream}:file:{r.IsFile}")));
     }
 }
