@@ -16,7 +16,7 @@ public enum PluginInputKind
 }
 
 /// <summary>
-/// CLI / JSON / base64 input detection for plugin JobOptions (migration sheet 03 contract).
+/// CLI / JSON / base64 input detection for plugin JobOptions.
 /// </summary>
 public sealed class PluginInputResult<T>
 {
@@ -26,7 +26,7 @@ public sealed class PluginInputResult<T>
 }
 
 /// <summary>
-/// Automatic CLI / JSON detection. Pass VNext options as flags, or pass a single
+/// Automatic CLI / JSON detection. Pass the options as flags, or pass a single
 /// base64-encoded task JSON document (typically the same documented JSON contract
 /// the plugin's original REST endpoint accepted).
 /// </summary>
@@ -126,11 +126,10 @@ public static class PluginInput
     }
 
     /// <summary>
-    /// Deserializes through the VNext task models; the 02-contracts phase replaces the
-    /// reflection-based contract with source-gen JsonSerializerContext types.
+    /// Deserializes the task JSON into the options type by reflection.
     /// </summary>
-    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
-    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
+    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
+    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
     private static T DeserializeTask<[DynamicallyAccessedMembers(Bindable)] T>(string json)
     {
         var jsonOpts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };

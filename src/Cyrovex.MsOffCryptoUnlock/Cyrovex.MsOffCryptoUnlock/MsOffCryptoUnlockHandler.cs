@@ -17,7 +17,7 @@ public static class MsOffCryptoUnlockHandler
             ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".odt", ".ods", ".odp"
         };
 
-        var sourceFiles = Directory.GetFiles(inputDir, $"*", SearchOption.TopDirectoryOnly)
+        var sourceFiles = Directory.GetFiles(inputDir, "*", SearchOption.TopDirectoryOnly)
             .Where(f => officeExtensions.Contains(Path.GetExtension(f)))
             .ToArray();
 
@@ -28,14 +28,11 @@ public static class MsOffCryptoUnlockHandler
             return;
         }
 
-        var password = opts.Password;
-
         StatusReporter.Report(taskId, 20, "unlocking office files");
 
         try
         {
-            var svc = new MsOffCryptoUnlockService();
-            var resultFiles = await svc.ExecuteAsync(sourceFiles, outputDir, password, ct);
+            var resultFiles = await new MsOffCryptoUnlockService().ExecuteAsync(sourceFiles, outputDir, opts.Password, ct);
 
             if (resultFiles.Length == 1)
             {
