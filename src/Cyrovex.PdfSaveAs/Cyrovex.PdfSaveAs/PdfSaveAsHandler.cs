@@ -25,14 +25,12 @@ public static class PdfSaveAsHandler
         string fmt = opts.OutputFormat == "docx" && !string.IsNullOrEmpty(opts.OutputType)
             ? opts.OutputType
             : opts.OutputFormat;
-        bool extractOcr = opts.ExtractOcrSublayerOnly;
 
         StatusReporter.Report(taskId, 20, $"converting to {fmt}");
 
         try
         {
-            var svc = new PdfSaveAsService();
-            var outputPaths = svc.Execute(pdfs, outputDir, fmt, extractOcr);
+            var outputPaths = new PdfSaveAsService().Execute(pdfs, outputDir, fmt, opts.ExtractOcrSublayerOnly);
 
             if (outputPaths.Length == 1)
                 await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(outputPaths[0]));
