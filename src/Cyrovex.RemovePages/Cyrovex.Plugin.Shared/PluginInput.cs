@@ -146,9 +146,9 @@ public static class PluginInput
     }
 
     [UnconditionalSuppressMessage("Trimming", "IL2026",
-        Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
+        Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
     [UnconditionalSuppressMessage("AOT", "IL3050",
-        Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
+        Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
     /// <summary>
     /// Deserializes the task JSON into the job options type.
     /// </summary>
