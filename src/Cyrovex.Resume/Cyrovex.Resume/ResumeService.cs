@@ -16,8 +16,7 @@ public class ResumeService
         var texts = new List<string>();
         foreach (var pdf in inputFiles)
         {
-            var t = ExtractText(pdf);
-            texts.Add(t);
+            texts.Add(ExtractText(pdf));
         }
         var resumeText = string.Join("\n---\n", texts);
         if (resumeText.Length > 6000) resumeText = resumeText[..6000] + "...";
