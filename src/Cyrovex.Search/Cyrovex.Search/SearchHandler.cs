@@ -22,7 +22,6 @@ namespace Cyrovex.Search
             }
 
             var query = opts.Query;
-            var useRegex = opts.UseAsRegex;
             if (string.IsNullOrEmpty(query))
             {
                 await AfterActionWriter.WriteErrorAsync(taskId, outputDir, "Query parameter is required");
@@ -34,7 +33,7 @@ namespace Cyrovex.Search
 
             try
             {
-                var outputFiles = new SearchService().Execute(pdfs, outputDir, query, useRegex);
+                var outputFiles = new SearchService().Execute(pdfs, outputDir, query, opts.UseAsRegex);
 
                 if (outputFiles.Length == 1)
                     await AfterActionWriter.WriteSuccessAsync(taskId, outputDir,
