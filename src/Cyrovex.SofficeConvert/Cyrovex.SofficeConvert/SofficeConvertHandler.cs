@@ -29,12 +29,11 @@ public static class SofficeConvertHandler
         }
 
         var outputFormat = opts.OutputFormat;
-        var inputFilter = opts.InputFilter;
         StatusReporter.Report(taskId, 20, "converting to " + outputFormat);
         try
         {
             var results = await new SofficeConvertService()
-                .ExecuteAsync(inputFiles, outputDir, outputFormat, inputFilter, ct);
+                .ExecuteAsync(inputFiles, outputDir, outputFormat, opts.InputFilter, ct);
 
             if (results.Length == 1)
                 await AfterActionWriter.WriteSuccessAsync(taskId, outputDir,
