@@ -30,9 +30,8 @@ public static class SplitHandler
         // Run the split
         try
         {
-            var service = new SplitService();
             var pageFile = opts.Page > 0 ? Path.Combine(outputDir, opts.SavePattern.Replace("[N]", opts.Page.ToString())) : null;
-            service.Execute(inputPath, pageFile, outputDir, opts.Page, opts.Range, opts.SavePattern);
+            new SplitService().Execute(inputPath, pageFile, outputDir, opts.Page, opts.Range, opts.SavePattern);
         }
         catch (Exception ex)
         {

@@ -83,7 +83,7 @@ public class SplitService
             
             Console.WriteLine("PDF split operation completed with results:");
             Console.WriteLine(String.Join("|", results.ResultCollection
-                .Select(or => $"string:{or.IsString}:stream:{or.IsStream}:file:{or.IsFile}")));
+                .Select(r => $"string:{r.IsString}:stream:{r.IsStream}:file:{r.IsFile}")));
         }
         catch (Exception ex)
         {
