@@ -20,14 +20,10 @@ public static class SplitDocHandler
             return;
         }
 
-        int splitType = opts.SplitType;
-        string param = opts.Parameters;
-
         StatusReporter.Report(taskId, 20, step: "splitting");
         try
         {
-            var service = new SplitDocService();
-            string[] produced = service.Execute(pdfs[0], outputDir, splitType, param);
+            string[] produced = new SplitDocService().Execute(pdfs[0], outputDir, opts.SplitType, opts.Parameters);
 
             if (produced.Length == 1)
                 await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(produced[0]));

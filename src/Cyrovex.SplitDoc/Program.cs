@@ -6,5 +6,4 @@ if (File.Exists("./cyrovex.lic"))
     Cyrovex.License.Set("./cyrovex.lic");
 }
 
-var exitCode = await PluginHost.RunAsync<SplitDocJobOptions>(args, "split-doc", SplitDocHandler.ExecuteAsync);
-return exitCode;
+return await PluginHost.RunAsync<SplitDocJobOptions>(args, "split-doc", SplitDocHandler.ExecuteAsync);
