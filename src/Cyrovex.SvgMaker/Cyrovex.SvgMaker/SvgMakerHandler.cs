@@ -26,13 +26,10 @@ public static class SvgMakerHandler
             return;
         }
 
-        var previousSvgContext = opts.PreviousSvgContext;
-
         StatusReporter.Report(taskId, 20, "generating SVG");
         try
         {
-            SvgMakerService service = new SvgMakerService();
-            var svgFilePaths = await service.ExecuteAsync(outputDir, query, maxIterations, previousSvgContext, ct);
+            var svgFilePaths = await new SvgMakerService().ExecuteAsync(outputDir, query, maxIterations, opts.PreviousSvgContext, ct);
             // Маркер = метаданные + фактические имена файлов; сами SVG лежат в outputDir рядом.
             await AfterActionWriter.WriteMultipleAsync(taskId, outputDir,
                 svgFilePaths.Select(Path.GetFileName).ToArray()!);
