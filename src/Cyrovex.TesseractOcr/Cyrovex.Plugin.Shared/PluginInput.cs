@@ -130,8 +130,8 @@ public static class PluginInput
         return new PluginInputResult<T> { Kind = PluginInputKind.Base64, Options = options, TaskId = taskId };
     }
 
-    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
-    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "Replaced by source-gen JsonSerializerContext in phase 2.")]
+    [UnconditionalSuppressMessage("Trimming", "IL2026", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
+    [UnconditionalSuppressMessage("AOT", "IL3050", Justification = "The options type keeps its public properties through DynamicallyAccessedMembers.")]
     private static T DeserializeTask<[DynamicallyAccessedMembers(Bindable)] T>(string json)
     {
         // PropertyNameCaseInsensitive accepts PascalCase DTO property keys.

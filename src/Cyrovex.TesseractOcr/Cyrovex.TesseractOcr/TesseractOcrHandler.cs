@@ -31,14 +31,11 @@ public static class TesseractOcrHandler
             return;
         }
 
-        var language = opts.Language;
-        var outputMode = opts.OutputMode;
         StatusReporter.Report(taskId, 20, "running tesseract");
 
         try
         {
-            var svc = new TesseractOcrService();
-            var results = await svc.ExecuteAsync(images, outputDir, language, outputMode, ct);
+            var results = await new TesseractOcrService().ExecuteAsync(images, outputDir, opts.Language, opts.OutputMode, ct);
 
             if (results.Length == 1)
                 await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(results[0]));
