@@ -17,8 +17,8 @@ public static class PluginHost
             // Persistent pool mode: announce READY, then process tasks from stdin one-by-one
             await PoolRunner.RunAsync(async (taskId, b64, ct) =>
             {
-                var pi = PluginInput.Bind<T>([b64]);
-                await handler(taskId, pi.Options!, ct);
+                var input = PluginInput.Bind<T>([b64]);
+                await handler(taskId, input.Options!, ct);
             });
             return 0;
         }
