@@ -114,9 +114,9 @@ public static class PluginInput
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("ID", out var bid)
-                && bid.ValueKind == JsonValueKind.String)
-                taskId = bid.GetString() ?? taskId;
+            if (doc.RootElement.TryGetProperty("ID", out var idElement)
+                && idElement.ValueKind == JsonValueKind.String)
+                taskId = idElement.GetString() ?? taskId;
         }
         catch (JsonException)
         {
