@@ -9,7 +9,7 @@ namespace Cyrovex.RemovePages;
 /// 3. <c>--pool</c> as a persistent worker reading tasks from stdin.
 ///
 /// Development: pass options after <c>--</c> in <c>dotnet run</c>, e.g.
-/// <c>dotnet run --project Cyrovex.RemovePages/Cyrovex.RemovePages.csproj -- --remove-range 1,3,5-7</c>
+/// <c>dotnet run --project src/Cyrovex.RemovePages -- --remove-range 1,3,5-7</c>
 /// </summary>
 internal class Program
 {
