@@ -47,8 +47,12 @@ public class AssemblyChatService
             foreach (var arg in cmd)
                 psi.ArgumentList.Add(arg);
             using var proc = Process.Start(psi);
+            using var killOnCancel = ct.Register(() => proc.Kill(true));
+            var stderr = proc.StandardError.ReadToEndAsync(ct);
             var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
+            if (proc.ExitCode != 0)
+                throw new InvalidOperationException($"AssemblyChat {command} failed (exit {proc.ExitCode}): {await stderr}");
             
             var outFile = Path.Combine(outputDir, $"assembly_{command}.txt");
             await File.WriteAllTextAsync(outFile, stdout, ct);
@@ -105,7 +109,10 @@ public class AssemblyChatService
                 return dllPath;
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException($"NuGet package {package} {version} could not be downloaded: {ex.Message}", ex);
+        }
         return null;
     }
 }
