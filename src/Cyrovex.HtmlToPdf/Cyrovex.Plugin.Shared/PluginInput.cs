@@ -134,7 +134,8 @@ public static class PluginInput
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("ID", out var id)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("ID", out var id)
                 && id.ValueKind == JsonValueKind.String)
             {
                 taskId = id.GetString() ?? taskId;
@@ -168,8 +169,15 @@ public static class PluginInput
     {
         var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         opts.Converters.Add(new JsonStringEnumConverter());
-        return JsonSerializer.Deserialize<T>(json, opts)
-            ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        try
+        {
+            return JsonSerializer.Deserialize<T>(json, opts)
+                ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        }
+        catch (JsonException ex)
+        {
+            throw new PluginInputException("Base64 task JSON does not match the options: " + ex.Message);
+        }
     }
 
     // ----------------------------------------------------------------- help
