@@ -114,7 +114,8 @@ public static class PluginInput
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("ID", out var idElement)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("ID", out var idElement)
                 && idElement.ValueKind == JsonValueKind.String)
                 taskId = idElement.GetString() ?? taskId;
         }
@@ -135,8 +136,15 @@ public static class PluginInput
     {
         var serializerOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         serializerOptions.Converters.Add(new JsonStringEnumConverter());
-        return JsonSerializer.Deserialize<T>(json, serializerOptions)
-             ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        try
+        {
+            return JsonSerializer.Deserialize<T>(json, serializerOptions)
+                 ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        }
+        catch (JsonException ex)
+        {
+            throw new PluginInputException("Base64 task JSON does not match the options: " + ex.Message);
+        }
     }
 
     /// <summary>Help text generated from an options model's [CliOption] metadata.</summary>
