@@ -113,7 +113,7 @@ public static class PluginInput
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("ID", out var idEl) && idEl.ValueKind == JsonValueKind.String)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("ID", out var idEl) && idEl.ValueKind == JsonValueKind.String)
                 taskId = idEl.GetString() ?? taskId;
         }
         catch (JsonException) { throw new PluginInputException("Base64 argument did not contain valid JSON."); }
@@ -129,7 +129,9 @@ public static class PluginInput
     {
         var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         opts.Converters.Add(new JsonStringEnumConverter());
-        var result = JsonSerializer.Deserialize<T>(json, opts);
+        T? result;
+        try { result = JsonSerializer.Deserialize<T>(json, opts); }
+        catch (JsonException ex) { throw new PluginInputException("Base64 task JSON does not match the options: " + ex.Message); }
         // JSON null literal is a hard error distinct from "no envelope and no flags".
         if (result is null) throw new PluginInputException("Base64 task JSON deserialized to null.");
         return result;
@@ -166,7 +168,7 @@ public static class PluginInput
             else if (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal))
                 val = args[++i];
 
-            if (key is "task-id" or "id") taskId = val!;
+            if (key.ToLowerInvariant() is "task-id" or "id") taskId = val!;
             else map[key] = val!;
         }
         return map;

@@ -24,6 +24,8 @@ public static class SplitDocHandler
         try
         {
             string[] produced = new SplitDocService().Execute(pdfs[0], outputDir, opts.SplitType, opts.Parameters);
+            if (produced.Length == 0)
+                throw new InvalidOperationException($"No pages selected by the parameters '{opts.Parameters}'");
 
             if (produced.Length == 1)
                 await AfterActionWriter.WriteSuccessAsync(taskId, outputDir, Path.GetFileName(produced[0]));
