@@ -153,7 +153,8 @@ public static class PluginInput
         {
             using (var doc = JsonDocument.Parse(json))
             {
-                if (doc.RootElement.TryGetProperty("ID", out var idElement)
+                if (doc.RootElement.ValueKind == JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("ID", out var idElement)
                     && idElement.ValueKind == JsonValueKind.String)
                     taskId = idElement.GetString() ?? taskId;
             }
@@ -179,8 +180,15 @@ public static class PluginInput
     {
         var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         jsonOptions.Converters.Add(new JsonStringEnumConverter());
-        return JsonSerializer.Deserialize<T>(json, jsonOptions)
-            ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        try
+        {
+            return JsonSerializer.Deserialize<T>(json, jsonOptions)
+                ?? throw new PluginInputException("Base64 task JSON deserialized to null.");
+        }
+        catch (JsonException ex)
+        {
+            throw new PluginInputException("Base64 task JSON does not match the options: " + ex.Message);
+        }
     }
 
     /// <summary>Справка для --help, генерится из [CliOption]-атрибутов T.</summary>
