@@ -49,7 +49,7 @@ public class ResumeService
             var result = PdfExtractor.Extract(opt);
             return string.Join("\n", result.ResultCollection.Select(r => r.Data as string ?? ""));
         }
-        catch { return ""; }
+        catch (Exception ex) { throw new InvalidOperationException($"Could not read {Path.GetFileName(pdfFile)}: {ex.Message}", ex); }
     }
 
     private static async Task<string> CallAiAsync(string prompt, CancellationToken ct)
