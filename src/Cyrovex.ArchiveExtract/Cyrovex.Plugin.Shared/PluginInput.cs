@@ -169,7 +169,7 @@ public static class PluginInput
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("ID", out var idEl) && idEl.ValueKind == JsonValueKind.String)
+            if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("ID", out var idEl) && idEl.ValueKind == JsonValueKind.String)
             {
                 taskId = idEl.GetString() ?? taskId;
             }
@@ -203,7 +203,16 @@ public static class PluginInput
         };
         // enums may arrive by name, not only as integers
         opts.Converters.Add(new JsonStringEnumConverter());
-        var value = JsonSerializer.Deserialize<T>(json, opts);
+        T? value;
+        try
+        {
+            value = JsonSerializer.Deserialize<T>(json, opts);
+        }
+        catch (JsonException ex)
+        {
+            throw new PluginInputException("Base64 task JSON does not match the options: " + ex.Message);
+        }
+
         if (value is null)
         {
             throw new PluginInputException("Base64 task JSON deserialized to null.");
@@ -236,12 +245,12 @@ public static class PluginInput
         for (var i = 0; i < args.Length; i++)
         {
             var arg = args[i];
-            if (!arg.StartsWith("--", StringComparison.Ordinal))
+            if (!arg.StartsWith('-'))
             {
                 continue;
             }
 
-            var name = arg[2..];
+            var name = arg.StartsWith("--", StringComparison.Ordinal) ? arg[2..] : arg[1..];
             string? value = null;
             var eq = name.IndexOf('=');
             if (eq >= 0)
