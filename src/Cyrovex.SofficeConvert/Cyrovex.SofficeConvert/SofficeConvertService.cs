@@ -47,6 +47,7 @@ namespace Cyrovex.SofficeConvert
                 Directory.CreateDirectory(startInfo.Environment["HOME"]);
 
                 using var proc = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start " + executable);
+                using var killOnCancel = ct.Register(() => proc.Kill(true));
                 await proc.WaitForExitAsync(ct);
 
                 if (proc.ExitCode != 0)
@@ -73,7 +74,8 @@ namespace Cyrovex.SofficeConvert
                 "/usr/lib/libreoffice/program/soffice", "/opt/libreoffice/program/soffice" };
             foreach (var c in candidates)
             {
-                if (File.Exists(c) || c == "soffice" || c == "loffice")
+                if (c.Contains('/') ? File.Exists(c)
+                    : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Any(dir => File.Exists(Path.Combine(dir, c))))
                 {
                     return c;
                 }
