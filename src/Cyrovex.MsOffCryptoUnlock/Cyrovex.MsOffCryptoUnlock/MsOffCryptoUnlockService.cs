@@ -30,6 +30,7 @@ public class MsOffCryptoUnlockService
             psi.ArgumentList.Add(outputFile);
 
             using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start msoffcrypto-tool");
+            using var killOnCancel = ct.Register(() => proc.Kill(true));
             await proc.WaitForExitAsync(ct);
 
             if (proc.ExitCode != 0)
