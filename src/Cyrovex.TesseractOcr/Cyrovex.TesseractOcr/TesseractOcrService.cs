@@ -16,7 +16,8 @@ public class TesseractOcrService
 
         foreach (var inputFile in inputFiles)
         {
-            var outputBase = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile));
+            var stem = Path.GetFileNameWithoutExtension(inputFile);
+            var outputBase = Path.Combine(outputDir, inputFiles.Count(f => Path.GetFileNameWithoutExtension(f) == stem) > 1 ? Path.GetFileName(inputFile) : stem);
             var psi = new ProcessStartInfo
             {
                 FileName = "tesseract",
@@ -29,6 +30,7 @@ public class TesseractOcrService
             psi.Environment["OMP_THREAD_LIMIT"] = "1";
 
             using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start tesseract");
+            using var killOnCancel = ct.Register(() => proc.Kill(true));
             var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
             var stderrTask = proc.StandardError.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
