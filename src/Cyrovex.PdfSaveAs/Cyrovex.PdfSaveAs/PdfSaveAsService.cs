@@ -48,7 +48,7 @@ public class PdfSaveAsService
             "xlsx"                                 => "xlsx",
             "html"                                 => "html",
             "pdfa" or "pdfa1b" or "pdfa2b" or "pdfa3b" => "pdf",
-            _                                      => fmt.ToLowerInvariant(),
+            _                                      => throw new NotSupportedException($"Unsupported output format '{fmt}'"),
         };
     }
 
