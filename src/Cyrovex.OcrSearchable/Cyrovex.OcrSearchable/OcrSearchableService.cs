@@ -76,6 +76,8 @@ public class OcrSearchableService
         p.StandardOutput.ReadToEnd();
         stderrTask.Wait();
         p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException($"tesseract exited {p.ExitCode} on {Path.GetFileName(imgFile)}: {stderrTask.Result}");
     }
 
     private static void TryDelete(string path)
