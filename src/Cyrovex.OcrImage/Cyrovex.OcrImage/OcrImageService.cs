@@ -75,6 +75,7 @@ public class OcrImageService
 
     using var proc = System.Diagnostics.Process.Start(psi)
       ?? throw new InvalidOperationException("Failed to start tesseract");
+    using var killOnCancel = ct.Register(() => proc.Kill(true));
 
     var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
     var stderrTask = proc.StandardError.ReadToEndAsync(ct);
